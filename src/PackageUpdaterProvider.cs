@@ -216,23 +216,23 @@ internal sealed class PackageUpdaterProvider : IUpdaterProvider
         var applierPath = _provisioner.EnsureProvisioned(_environment);
         var plan = new PackageApplyPlan(
             SchemaVersion: 2,
-            AssetKind: ToMetadataKind(state.AssetKind),
+            Kind: ToMetadataKind(state.AssetKind),
             ProcessId: _environment.ProcessId,
-            WaitTimeoutSeconds: 120,
+            TimeoutSeconds: 120,
             InstallDirectory: _environment.InstallDirectory,
             EntryPoint: _environment.EntryPoint,
             Culture: _environment.Culture,
             Restart: restart,
             AssetFileName: Path.GetFileName(state.DownloadedAssetPath),
-            AssetSize: state.Asset.Size,
-            AssetSha256: state.Asset.Sha256,
+            Size: state.Asset.Size,
+            Sha256: state.Asset.Sha256,
             ArchiveFormat: state.AssetKind == PackageUpdateAssetKind.FullPackageArchive
                 ? NormalizeArchiveFormat(state.Asset.ArchiveFormat)
                 : null,
-            ArchiveExpandedSize: state.AssetKind == PackageUpdateAssetKind.FullPackageArchive
+            ExpandedSize: state.AssetKind == PackageUpdateAssetKind.FullPackageArchive
                 ? state.Asset.ExpandedSize
                 : 0,
-            ArchiveFileCount: state.AssetKind == PackageUpdateAssetKind.FullPackageArchive
+            FileCount: state.AssetKind == PackageUpdateAssetKind.FullPackageArchive
                 ? state.Asset.FileCount
                 : 0,
             InstallerArguments: state.Asset.InstallerArguments ?? [],

@@ -1,0 +1,7 @@
+namespace Ixvidor.Updater.Package;
+
+public enum PackageUpdateAssetKind
+{
+    FullPackageArchive,
+    ExternalInstaller
+}
