@@ -21,13 +21,6 @@ internal sealed class PackageSourceContext(Uri metadataUri)
             return new FileStream(uri.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, useAsync: true);
         }
 
-        var response = await PackageSourceContexts.Http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-        if (!response.IsSuccessStatusCode)
-        {
-            response.Dispose();
-            throw new UpdaterException($"Package source request for '{uri}' failed with HTTP status {(int)response.StatusCode}.");
-        }
-
-        return await response.Content.ReadAsStreamAsync(cancellationToken);
+        return await PackageSourceContexts.OpenHttpAsync(uri, cancellationToken);
     }
 }

@@ -8,7 +8,7 @@ internal static class PackageSourceContexts
     internal const string MetadataFileName = "metadata.json";
 
     // One client for every source; GitHub refuses requests without a User-Agent header.
-    internal static readonly HttpClient Http = CreateHttpClient();
+    private static readonly HttpClient Http = CreateHttpClient();
 
     internal static PackageSourceContext CreateLocalDirectory(string path)
         => new(new Uri(Path.Combine(Path.GetFullPath(path), MetadataFileName)));
@@ -67,15 +67,21 @@ internal static class PackageSourceContexts
         return new Uri(api.EndsWith('/') ? api : api + "/", UriKind.Absolute);
     }
 
-    private static async Task<T?> GetJsonAsync<T>(Uri uri, JsonTypeInfo<T> typeInfo, CancellationToken cancellationToken)
+    internal static async Task<Stream> OpenHttpAsync(Uri uri, CancellationToken cancellationToken)
     {
-        using var response = await Http.GetAsync(uri, cancellationToken);
+        var response = await Http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
+            response.Dispose();
             throw new UpdaterException($"Package source request for '{uri}' failed with HTTP status {(int)response.StatusCode}.");
         }
 
-        await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+        return await response.Content.ReadAsStreamAsync(cancellationToken);
+    }
+
+    private static async Task<T?> GetJsonAsync<T>(Uri uri, JsonTypeInfo<T> typeInfo, CancellationToken cancellationToken)
+    {
+        await using var stream = await OpenHttpAsync(uri, cancellationToken);
         return await JsonSerializer.DeserializeAsync(stream, typeInfo, cancellationToken);
     }
 
