@@ -22,8 +22,10 @@ internal class PackageExternalInstallerLauncher
         };
 
         // Process.Start can return null without throwing when the shell reuses an existing
-        // process; that counts as a failed start here.
-        if (Start(startInfo) is null)
+        // process; that counts as a failed start here. The started process runs on; only its
+        // handle is released.
+        using Process? process = Start(startInfo);
+        if (process is null)
         {
             throw new UpdaterException("Failed to start external installer process.");
         }

@@ -156,9 +156,9 @@ internal sealed class PackageUpdaterEnvironment
             sanitized = "app";
         }
 
-        // A reserved stem gets a trailing underscore, so "con" becomes "con_" and can still be
-        // used as a directory name on Windows.
-        return IsWindowsReservedName(sanitized) ? sanitized + "_" : sanitized;
+        // A reserved stem gets an underscore after it, so "con" becomes "con_" and "con.app"
+        // becomes "con_.app", and can still be used as a directory name on Windows.
+        return IsWindowsReservedName(sanitized) ? sanitized.Insert(sanitized.Split('.')[0].Length, "_") : sanitized;
     }
 
     private static bool IsWindowsReservedName(string value)
