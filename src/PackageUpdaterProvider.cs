@@ -218,7 +218,7 @@ internal sealed class PackageUpdaterProvider : IUpdaterProvider
             SchemaVersion: 2,
             Kind: ToMetadataKind(state.AssetKind),
             ProcessId: _environment.ProcessId,
-            TimeoutSeconds: 120,
+            TimeoutSeconds: PackageUpdaterEnvironment.TimeoutSeconds,
             InstallDirectory: _environment.InstallDirectory,
             EntryPoint: _environment.EntryPoint,
             Culture: _environment.Culture,
