@@ -241,7 +241,7 @@ internal sealed class PackageUpdaterProvider : IUpdaterProvider
                 : [0]);
 
         // The plan is written to a temp file and then moved into place, so the helper never reads
-        // a half-written plan.jSON. The launch comes last for the same reason.
+        // a half-written plan.json. The launch comes last for the same reason.
         var planPath = Path.Combine(state.TransactionDirectory, "plan.json");
         var temporaryPlanPath = planPath + ".tmp";
         File.WriteAllText(
